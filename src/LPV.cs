@@ -122,7 +122,7 @@ namespace LPVControl_DotNET
 
         public void SetLoggingPath(string path)
         {
-            Settings.Default.LastLogFilePath = path;
+            Settings.Default.CurrentLogFilePath = path;
             hasLoggedData = false;
         }
 
