@@ -197,7 +197,7 @@ namespace LPVControl_DotNET
                     Thread.Sleep(200);
                     // Replies are accumulated because the marker text can arrive split across
                     // several reads.
-                    port_data += mySerialPort.ReadExisting();
+                    port_data += ReadAvailable();
                     if (port_data.Contains("SERIAL MODE"))
                     {
                         LPVStatusMessage = "Successfully Entered Serial Mode!";
@@ -282,17 +282,17 @@ namespace LPVControl_DotNET
             ClearBuffers();
             mySerialPort.Write(SerialCommand_CheckSerialMode);
             Thread.Sleep(200);
-            if (mySerialPort.ReadExisting().Contains("!"))
+            if (ReadAvailable().Contains("!"))
                 return true;
 
             mySerialPort.Write(SerialCommand_CheckSerialMode);
             Thread.Sleep(200);
-            if (mySerialPort.ReadExisting().Contains("!"))
+            if (ReadAvailable().Contains("!"))
                 return true;
 
             mySerialPort.Write(SerialCommand_CheckSerialMode);
             Thread.Sleep(200);
-            if (mySerialPort.ReadExisting().Contains("!"))
+            if (ReadAvailable().Contains("!"))
                 return true;
 
             return false;
@@ -533,6 +533,16 @@ namespace LPVControl_DotNET
         {
             mySerialPort.DiscardInBuffer();
             mySerialPort.DiscardOutBuffer();
+        }
+
+        /// <summary>
+        /// Returns what has arrived, or "" when nothing has. Mono's ReadExisting waits for input up
+        /// to ReadTimeout (forever by default) and then throws TimeoutException, instead of
+        /// returning "" at once.
+        /// </summary>
+        private string ReadAvailable()
+        {
+            return mySerialPort.BytesToRead > 0 ? mySerialPort.ReadExisting() : "";
         }
 
         /// <summary>
