@@ -202,8 +202,9 @@ namespace LPVControl_DotNET.Tests
             TimeZoneInfo tokyo = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tokyo");
             lpv.Connected = true;
             lpv.SyncClocks(tokyo);
+            // The clock is set to the minute and the report shows whole minutes; a wrong zone is hours off.
             DateTime expected = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tokyo);
-            Assert.True(Math.Abs((expected - lpv.Date).TotalMinutes) < 1, lpv.Date + " is not " + expected);
+            Assert.True(Math.Abs((expected - lpv.Date).TotalMinutes) < 2, lpv.Date + " is not " + expected);
         }
 
         [Fact]
