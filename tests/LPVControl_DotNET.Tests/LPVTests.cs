@@ -95,7 +95,8 @@ namespace LPVControl_DotNET.Tests
             string[] readings = Received();
             Assert.Contains("READING", readings[0]);
             Assert.Equal(readings.Last(), lpv.ReceivedData);
-            Assert.Equal(readings, File.ReadAllLines(path).Skip(File.ReadAllLines(path).Length - readings.Length));
+            string[] logged = File.ReadAllLines(path);
+            Assert.Equal(readings, logged.Skip(logged.Length - readings.Length));
         }
 
         [Fact]
