@@ -127,25 +127,26 @@ namespace LPVControl_DotNET
         }
 
         /// <summary>
-        /// Replays every line of the current log file through DataReady. The writer is closed first
-        /// because a StreamReader with default sharing cannot open a file that another handle still
-        /// holds for writing.
+        /// Replays every line of the current log file through DataReady. The file is opened with
+        /// read-write sharing, so the receive thread's writer, which may still hold it, goes on
+        /// logging.
         /// </summary>
         public void OpenLogFile()
         {
-            if (myStreamWriter != null)
+            myStreamReader = new StreamReader(new FileStream(Settings.Default.CurrentLogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            try
             {
-                myStreamWriter.Close();
+                while (!myStreamReader.EndOfStream)
+                {
+                    ReceivedData = myStreamReader.ReadLine();
+                    // Handlers run synchronously on the calling thread, once per line.
+                    DataReady(this, EventArgs.Empty);
+                }
             }
-
-            myStreamReader = new StreamReader(Settings.Default.CurrentLogFilePath);
-            while (!myStreamReader.EndOfStream)
+            finally
             {
-                ReceivedData = myStreamReader.ReadLine();
-                // Handlers run synchronously on the calling thread, once per line.
-                DataReady(this, EventArgs.Empty);
+                myStreamReader.Close();
             }
-            myStreamReader.Close();
         }
 
         /// <summary>
@@ -178,6 +179,7 @@ namespace LPVControl_DotNET
                 //device may already be in serial mode
                 if (CheckIfInSerialMode())
                 {
+                    inSerialMode = true;
                     ProcessPostData();
                     return;
                 }
@@ -450,9 +452,10 @@ namespace LPVControl_DotNET
 
             lampCalibration = Int32.Parse(postList[6].Substring(20));
 
-            //Path length
-            int index = postList[7].IndexOf('M');
-            pathLength = Int32.Parse(postList[7].Substring(20, index - 20));
+            //Path length. The label may hold METERS, so the unit is looked for from column 20 on;
+            //the value runs up to it, or to the end of the line when there is none.
+            int index = postList[7].IndexOf('M', 20);
+            pathLength = Int32.Parse(index < 0 ? postList[7].Substring(20) : postList[7].Substring(20, index - 20));
 
             //Path scale. We would prefer to let device return enum value so we don't have to
             //worry about converting to case, but LabVIEW was doing this. 
@@ -601,9 +604,19 @@ namespace LPVControl_DotNET
                     myStreamWriter.WriteLine(ReceivedData);
                     DataReady(this, EventArgs.Empty);
                 }
+                catch (TimeoutException)
+                {
+                    // Nothing arrived within the read timeout: read again.
+                }
+                catch (Exception ex) when (!mySerialPort.IsOpen || ex is IOException || ex is ObjectDisposedException)
+                {
+                    // The port is closed or gone, or the log file can no longer be written, so
+                    // every later pass would fail at once.
+                    break;
+                }
                 catch (Exception ex)
                 {
-
+                    // A failure in a DataReady handler; the line is already logged.
                 }
             }
             myStreamWriter.Close();
@@ -679,9 +692,11 @@ namespace LPVControl_DotNET
                     }
                     catch (Exception ex)
                     {
+                        // The port may have opened before the report failed; a failed connect leaves it closed.
+                        mySerialPort.Close();
                         LPVStatusMessage = "Error Opening COM Port.";
                         throw new ApplicationException("An error occurred while attempting to open the selected COM Port. " +
-                            "Please verify that you have selected the correct port number.");
+                            "Please verify that you have selected the correct port number.", ex);
                     }
                 }
                 else // Disconnect
@@ -735,7 +750,7 @@ namespace LPVControl_DotNET
                 throw new ApplicationException("Invalid Password");
             }
 
-            if (NewSN < 0 || NewSN > 255)
+            if (NewSN < 0 || NewSN > 999)
             {
                 throw new ArgumentOutOfRangeException("Serial Number must be between 0 and 999");
             }

@@ -58,6 +58,11 @@ namespace LPVControl_DotNET
 
         public void LogData(string data)
         {
+            if (LogStreamWriter == null)
+            {
+                // Appends to the file picked with OpenLogFile, or to the temporary file until one is.
+                LogStreamWriter = new StreamWriter(LogFilePath != "" ? LogFilePath : TempLogFileName, true);
+            }
             LogStreamWriter.WriteLine(data);
             // Flushing after every line puts each reading on disk at once, at the cost of one
             // write per line.
@@ -74,8 +79,9 @@ namespace LPVControl_DotNET
             ofd.ShowDialog();
             if (ofd.SafeFileName != "")
             {
-                // Only the file name is kept, without its directory.
                 LogFileName = ofd.SafeFileName;
+                // The full path, so the file is found whatever the working directory.
+                LogFilePath = ofd.FileName;
             }
         }
 

@@ -163,7 +163,7 @@ namespace LPVDevice
             Send(Line("CYCLE START HMS", cycleStart.ToString("hhmmss")));
             Send(Line("GAIN", gain));
             Send(Line("LAMP CALIBRATION", lampCalibration));
-            Send(Line("PATH LENGTH", pathLength + " METERS"));
+            Send(Line("PATH LENGTH METERS", pathLength));
             Send(Line("PATH SCALE", pathScale));
             Send(Line("ANALOG OUTPUT MODE", analogOutput1));
             Send(Line("OUTPUT MULTIPLIER", outputMultiplier));

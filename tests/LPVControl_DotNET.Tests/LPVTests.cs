@@ -52,6 +52,29 @@ namespace LPVControl_DotNET.Tests
             Assert.True(condition());
         }
 
+        /// <summary>Puts a shell command, instead of the stand-in, on a new pseudo-terminal port.</summary>
+        static Process StartPort(string command)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ttyLPV" + Guid.NewGuid());
+            Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + path + " \"SYSTEM:" + command + "\"");
+            WaitFor(() => File.Exists(path));
+            Settings.Default.COMPortName = path;
+            return socat;
+        }
+
+        static bool CanOpenAlone(string path)
+        {
+            try
+            {
+                File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
         void ConnectInMainRoutine()
         {
             lpv.Connected = true;
@@ -84,6 +107,22 @@ namespace LPVControl_DotNET.Tests
         }
 
         [Fact]
+        public void Connect_ReportFails_LeavesThePortClosed()
+        {
+            // Answers the serial-mode probe, then sends no report.
+            Process socat = StartPort("head -c 7 >/dev/null; echo !; sleep 60");
+            try
+            {
+                Assert.Throws<ApplicationException>(() => lpv.Connected = true);
+                Assert.False(lpv.Connected);
+            }
+            finally
+            {
+                socat.Kill();
+            }
+        }
+
+        [Fact]
         public void Readings_ReachDataReady_AndAreAppendedToTheLoggingPath()
         {
             string path = Path.GetTempFileName();
@@ -110,6 +149,50 @@ namespace LPVControl_DotNET.Tests
         }
 
         [Fact]
+        public void Readings_PortClosedUnderTheReceiver_StopsAndReleasesTheLogFile()
+        {
+            string path = Path.GetTempFileName();
+            lpv.SetLoggingPath(path);
+            ConnectInMainRoutine();
+            WaitFor(() => Received().Length >= 1);
+            lpv.mySerialPort.Close();
+            WaitFor(() => CanOpenAlone(path));
+        }
+
+        [Fact]
+        public void OpenLogFile_WhileReceiving_LoggingGoesOn()
+        {
+            string path = Path.GetTempFileName();
+            lpv.SetLoggingPath(path);
+            ConnectInMainRoutine();
+            WaitFor(() => Received().Length >= 1);
+            lpv.OpenLogFile();
+            int replayed = Received().Length;
+            WaitFor(() => Received().Length > replayed);
+            lpv.Connected = false;
+            Assert.Equal(Received().Last(), File.ReadAllLines(path).Last());
+        }
+
+        [Fact]
+        public void Logger_LogData_AppendsToTheTempLogFile()
+        {
+            string line = "logged " + Guid.NewGuid();
+            Logger.GetInstance(lpv.mySerialPort).LogData(line);
+            using (var reader = new StreamReader(new FileStream("LPV_NET_TempData.txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Contains(line, reader.ReadToEnd());
+        }
+
+        [Fact]
+        public void EnterSerialMode_DeviceAlreadyInSerialMode_ReadsTheReport()
+        {
+            ConnectInMainRoutine();
+            // The device is put in serial mode without the library knowing.
+            lpv.mySerialPort.Write("LMxxxxx");
+            lpv.EnterSerialMode();
+            Assert.True(lpv.SerialMode);
+        }
+
+        [Fact]
         public void EnterSerialMode_ThenExit_ResumesReadings()
         {
             ConnectInMainRoutine();
@@ -132,12 +215,9 @@ namespace LPVControl_DotNET.Tests
         [Fact]
         public void EnterSerialMode_SilentPort_TimesOut()
         {
-            string path = Path.Combine(Path.GetTempPath(), "ttyLPVSilent" + Guid.NewGuid());
-            Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + path + " \"SYSTEM:sleep 60\"");
+            Process socat = StartPort("sleep 60");
             try
             {
-                WaitFor(() => File.Exists(path));
-                Settings.Default.COMPortName = path;
                 lpv.Connected = true;
                 var error = Assert.Throws<ApplicationException>(() => lpv.EnterSerialMode());
                 Assert.Contains("timed out", error.Message);
