@@ -265,8 +265,7 @@ namespace LPVControl_DotNET
         private void StartReceivingData()
         {
             ExitReceiveThread = false;
-            ThreadStart ts = new ThreadStart(ReceiveIncomingData);
-            ReceiveDataThread = new Thread(ts);
+            ReceiveDataThread = new Thread(ReceiveIncomingData);
             ReceiveDataThread.Start();
         }
 
@@ -599,8 +598,7 @@ namespace LPVControl_DotNET
             {
                 try
                 {
-                    string rawData = mySerialPort.ReadLine();
-                    ReceivedData = rawData;
+                    ReceivedData = mySerialPort.ReadLine();
                     myStreamWriter.WriteLine(ReceivedData);
                     DataReady(this, EventArgs.Empty);
                 }
@@ -1341,11 +1339,9 @@ namespace LPVControl_DotNET
         }
 
         public override TypeConverter.StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
-		{
-			TypeConverter.StandardValuesCollection vals;
-            vals = new TypeConverter.StandardValuesCollection(new[] { "20m","1hr","2hr","4hr","Continuous" });
-			return vals;
-		}
+        {
+            return new TypeConverter.StandardValuesCollection(new[] { "20m","1hr","2hr","4hr","Continuous" });
+        }
     }
 
     /// <summary>
@@ -1359,11 +1355,9 @@ namespace LPVControl_DotNET
         }
 
         public override TypeConverter.StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
-		{
-			TypeConverter.StandardValuesCollection vals;
-			vals = new TypeConverter.StandardValuesCollection(new[] { 1, 10 });
-			return vals;
-		}
+        {
+            return new TypeConverter.StandardValuesCollection(new[] { 1, 10 });
+        }
     }
 
     #endregion TypeConverters
