@@ -212,7 +212,7 @@ namespace LPVControl_DotNET
                     // The Seconds component is enough here because the elapsed time stays under 12
                     // seconds.
                     LPVStatusMessage = "Attempting to Enter Serial Mode. Time Remaining = " + 
-                        (12-DateTime.Now.Subtract(startTime).Seconds).ToString() + " seconds"; 
+                        (stopTime.Seconds-DateTime.Now.Subtract(startTime).Seconds).ToString() + " seconds"; 
                     // Keeps a Windows Forms UI responsive while this loop blocks its thread for up
                     // to 12 seconds.
                     System.Windows.Forms.Application.DoEvents(); 
@@ -612,13 +612,13 @@ namespace LPVControl_DotNET
                     // every later pass would fail at once.
                     break;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // A failure in a DataReady handler; the line is already logged.
                 }
             }
             myStreamWriter.Close();
-            System.Diagnostics.Trace.WriteLine("Exiting Read Thread");
+            Trace.WriteLine("Exiting Read Thread");
         }
 
         /// <summary>
@@ -773,10 +773,9 @@ namespace LPVControl_DotNET
 
             // Uses the zone's offset at this instant, so daylight saving time is included. The
             // resulting local time is sent to the device through the Date setter.
-            TimeSpan offset = tz.GetUtcOffset(System.DateTime.UtcNow);
+            TimeSpan offset = tz.GetUtcOffset(DateTime.UtcNow);
 
-            DateTime correctTime = System.DateTime.UtcNow.Add(offset);
-            Date = correctTime;
+            Date = DateTime.UtcNow.Add(offset);
 
         }
         #endregion NotDisplayable
